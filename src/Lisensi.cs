@@ -11,7 +11,7 @@ namespace PetaKeun3D.Desktop;
 /// DPAPI, token lisensi disimpan di berkas supaya bisa dipakai offline.</summary>
 internal sealed class Lisensi
 {
-    private const string SupabaseUrl = "https://your-project-ref.supabase.co";
+    private static string SupabaseUrl => Environment.GetEnvironmentVariable("SUPABASE_URL") ?? "https://your-project-ref.supabase.co";
     private const string AnonKey = "YOUR_SUPABASE_ANON_KEY";
     /// <summary>Paket yang dibeli lewat halaman pembayaran.</summary>
     private const string Paket = "petakeun3d_bulanan";
